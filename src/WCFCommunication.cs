@@ -123,6 +123,7 @@ namespace Brimerel.MIP.Platform.Simulator
                 {
                     SerialNumber = _serial,
                     Code = 0,
+                    Type = CommunicationMessageType.Error,
                     Message = $"Error with connection to simulator ({_serial}) - CMD: {command}"
                 });
                 return false;
@@ -176,10 +177,8 @@ namespace Brimerel.MIP.Platform.Simulator
                 }
                 if (showUI)
                 {
-                    _serverInitializer.ShowWindow(_serial, this);
-                    // The handler is attached after the window thread starts, so a close that
-                    // happens first is not observed.
                     _serverInitializer.WindowClosed += WCFStarter_WindowClosed;
+                    _serverInitializer.ShowWindow(_serial, this);
                 }
             }
             catch (Exception)

@@ -27,10 +27,11 @@ namespace Brimerel.MIP.Platform.Simulator.Behaviors
 
         public static void PropertyChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            // Each value change adds a handler without removing earlier ones, so setting the
-            // property again makes the command run more than once.
             if (d is Selector element)
+            {
+                element.SelectionChanged -= HandleSelectionChanged;
                 element.SelectionChanged += HandleSelectionChanged;
+            }
         }
 
         public static ICommand GetCommand(UIElement element)
