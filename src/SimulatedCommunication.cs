@@ -22,8 +22,8 @@ namespace Brimerel.MIP.Platform.Simulator
         {
             _simulator = simulator;
             _serial = serial;
-            // Subscribed for the lifetime of the simulator, so responses are relayed even before
-            // Connect or after Dispose.
+            // Subscribed until Dispose, so responses are relayed even before Connect or after
+            // Disconnect.
             _simulator.NewResponse += Simulator_NewResponse;
             if(showUI)
                 ShowSimulatorWindow(_serial, this);
@@ -73,10 +73,14 @@ namespace Brimerel.MIP.Platform.Simulator
         {
             if (_disposed)
                 return;
-            // Only marks the instance; the simulator and window stay running, and later Disconnect
-            // calls become no-ops.
+            // Releases what Disconnect does and detaches from the simulator's responses; later
+            // Disconnect calls become no-ops.
+            Disconnect();
             lock (_disposeLock)
+            {
                 _disposed = true;
+                _simulator.NewResponse -= Simulator_NewResponse;
+            }
         }
 
         public bool Abort()

@@ -96,7 +96,8 @@ namespace Brimerel.MIP.Platform.Simulator
             _isConnected = false;
             lock (_disposeLock)
             {
-                if (_disposed)
+                // Nothing to release before Connect opened a channel or after an earlier Disconnect.
+                if (_disposed || _service == null)
                     return;
                 // Unsubscribe comes before Close because it needs the open channel to identify
                 // this callback on the server.
@@ -104,6 +105,7 @@ namespace Brimerel.MIP.Platform.Simulator
                 _service.Stop();
                 _channel.Close();
                 _contex.Close();
+                _service = null;
             }
         }
 
@@ -225,13 +227,17 @@ namespace Brimerel.MIP.Platform.Simulator
 
         private void OpenChannel()
         {
+            // A channel left by a failed Connect is released before it is replaced.
+            _channel?.Abort();
+            _contex?.Abort();
             _contex = new InstanceContext(this);
-            // Ten-second open, receive and close timeouts bound how long a dead server can stall
-            // Connect or Disconnect.
+            // Ten-second open and close timeouts bound how long a dead server can stall Connect or
+            // Disconnect. The receive timeout is unbounded, as it would fault the session when the
+            // simulator sends no callback for that long.
             _channel = new DuplexChannelFactory<IWCFCommunication>(_contex, new NetNamedPipeBinding
             {
                 OpenTimeout = new TimeSpan(0,0,10),
-                ReceiveTimeout = new TimeSpan(0, 0, 10),
+                ReceiveTimeout = TimeSpan.MaxValue,
                 CloseTimeout = new TimeSpan(0, 0, 10)
             },
             $"net.pipe://localhost/{_applicationId + _serial}");
@@ -240,12 +246,21 @@ namespace Brimerel.MIP.Platform.Simulator
 
         private void Dispose(bool disposing)
         {
-            // Managed cleanup only when called from Dispose; the finalizer path does nothing.
+            // Managed cleanup only when called from Dispose; the finalizer path does nothing. A link
+            // still connected is disconnected first, and a started host and window are stopped.
             if(disposing && !_disposed)
             lock (_disposeLock)
             {
+                if (_isConnected)
+                    Disconnect();
                 _disposed = true;
                 _channel?.Close();
+                _contex?.Abort();
+                if (_startServer)
+                {
+                    _serverInitializer.WindowClosed -= WCFStarter_WindowClosed;
+                    _serverInitializer.Stop();
+                }
             }
         }
     }

@@ -30,8 +30,9 @@ namespace Brimerel.MIP.Platform.Simulator
                 // Each client's callback channel is keyed by identity, so subscribing twice from
                 // one client adds it once.
                 var callback = OperationContext.Current.GetCallbackChannel<IInstrumentCallback>();
-                if (!_subscribers.Contains(callback))
-                    _subscribers.Add(callback);
+                lock (_subscribers)
+                    if (!_subscribers.Contains(callback))
+                        _subscribers.Add(callback);
                 return true;
             }
             catch
@@ -47,8 +48,9 @@ namespace Brimerel.MIP.Platform.Simulator
             try
             {
                 var callback = OperationContext.Current.GetCallbackChannel<IInstrumentCallback>();
-                if (_subscribers.Contains(callback))
-                    _subscribers.Remove(callback);
+                lock (_subscribers)
+                    if (_subscribers.Contains(callback))
+                        _subscribers.Remove(callback);
                 return true;
             }
             catch
@@ -84,15 +86,30 @@ namespace Brimerel.MIP.Platform.Simulator
         public void NewResponse(string message)
         {
             // Iterates over a copy because closed callbacks are removed from the list during the
-            // loop.
-            _subscribers.ToList().ForEach(callback =>
+            // loop. The list is locked because the simulator raises responses on its own thread,
+            // while clients subscribe and unsubscribe on service threads.
+            List<IInstrumentCallback> subscribers;
+            lock (_subscribers)
+                subscribers = _subscribers.ToList();
+            subscribers.ForEach(callback =>
             {
-                // Callbacks whose channel is no longer Opened are dropped instead of called, so a
-                // dead client stops receiving messages.
+                // Callbacks whose channel is no longer Opened, or whose call fails because the
+                // client is gone, are dropped, so a dead client stops receiving messages.
                 if (((ICommunicationObject)callback).State == CommunicationState.Opened)
-                    callback.OnNewResponse(message, DateTime.UtcNow);
+                {
+                    try
+                    {
+                        callback.OnNewResponse(message, DateTime.UtcNow);
+                    }
+                    catch
+                    {
+                        lock (_subscribers)
+                            _subscribers.Remove(callback);
+                    }
+                }
                 else
-                    _subscribers.Remove(callback);
+                    lock (_subscribers)
+                        _subscribers.Remove(callback);
             });
         }
 

@@ -40,9 +40,9 @@ namespace Brimerel.MIP.Platform.Simulator
         {
             if (_windowThread != null)
                 _windowThread.Abort();
-            // Throws on a null host if Start never assigned one, for example when the address or
+            // No host to close if Start never assigned one, for example when the address or
             // binding setup failed first.
-            if (_host.State != CommunicationState.Closed)
+            if (_host != null && _host.State != CommunicationState.Closed)
                 _host.Close();
         }
 

@@ -31,6 +31,15 @@ namespace Brimerel.MIP.Platform.Simulator.Tests
             link.Disconnect();
             Assert.False(link.IsConnected);
             Assert.False(link.SendCommand("MEAS?\n"));
+
+            // Disposing without Disconnect stops the instrument and detaches the link.
+            Assert.True(link.Connect(1, "SN1"));
+            link.Dispose();
+            Assert.False(link.IsConnected);
+            Assert.False(instrument.SendCommand("MEAS?\n"));
+            instrument.Start(1, "SN1");
+            instrument.SendCommand("MEAS?\n");
+            Assert.Single(responses);
         }
 
         [Fact]

@@ -491,7 +491,10 @@ namespace Brimerel.MIP.Platform.Simulator.ViewModels
                 }
             }
             catch
-            { }
+            {
+                // A file that cannot be read or parsed whole gives no values, not a truncated list.
+                result.Clear();
+            }
 
             return result;
         }
