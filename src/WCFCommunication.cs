@@ -22,7 +22,7 @@ namespace Brimerel.MIP.Platform.Simulator
         private DuplexChannelFactory<IWCFCommunication> _channel;
         private IWCFCommunication _service;
         private bool _isConnected;
-        private InstanceContext _contex;
+        private InstanceContext _context;
         private bool _disposed;
         private object _disposeLock = new object();
 
@@ -104,7 +104,7 @@ namespace Brimerel.MIP.Platform.Simulator
                 _service.Unsubscribe();
                 _service.Stop();
                 _channel.Close();
-                _contex.Close();
+                _context.Close();
                 _service = null;
             }
         }
@@ -229,12 +229,12 @@ namespace Brimerel.MIP.Platform.Simulator
         {
             // A channel left by a failed Connect is released before it is replaced.
             _channel?.Abort();
-            _contex?.Abort();
-            _contex = new InstanceContext(this);
+            _context?.Abort();
+            _context = new InstanceContext(this);
             // Ten-second open and close timeouts bound how long a dead server can stall Connect or
             // Disconnect. The receive timeout is unbounded, as it would fault the session when the
             // simulator sends no callback for that long.
-            _channel = new DuplexChannelFactory<IWCFCommunication>(_contex, new NetNamedPipeBinding
+            _channel = new DuplexChannelFactory<IWCFCommunication>(_context, new NetNamedPipeBinding
             {
                 OpenTimeout = new TimeSpan(0,0,10),
                 ReceiveTimeout = TimeSpan.MaxValue,
@@ -255,7 +255,7 @@ namespace Brimerel.MIP.Platform.Simulator
                     Disconnect();
                 _disposed = true;
                 _channel?.Close();
-                _contex?.Abort();
+                _context?.Abort();
                 if (_startServer)
                 {
                     _serverInitializer.WindowClosed -= WCFStarter_WindowClosed;
