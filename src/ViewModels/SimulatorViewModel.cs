@@ -381,7 +381,7 @@ namespace Brimerel.MIP.Platform.Simulator.ViewModels
             var cmd = obj as string;
             if (!string.IsNullOrEmpty(cmd))
             {
-                _communication.SendCommand($"{cmd}\n");
+                _communication.SendCommand($"{cmd}{LineFeedCharacter}");
             }
             InstrumentCommand = string.Empty;
         }
@@ -503,7 +503,7 @@ namespace Brimerel.MIP.Platform.Simulator.ViewModels
 
         #region String helpers
 
-        private static readonly char[] EndOfLineCharacters = new char[] { '\n', '\r' };
+        private static readonly char[] EndOfLineCharacters = new char[] { LineFeedCharacter, CarriageReturnCharacter };
 
         private static IEnumerable<string> SplitToLines(string value, bool removeLineTerminators)
         {
@@ -540,9 +540,8 @@ namespace Brimerel.MIP.Platform.Simulator.ViewModels
             var index = value.IndexOfAny(EndOfLineCharacters, startIndex);
             if (index >= 0)
             {
-                int termLength;
                 var ch = value[index];
-                termLength = index + 1;
+                int termLength = index + 1;
                 if (termLength < value.Length)
                 {
                     var ch2 = value[termLength];
@@ -587,14 +586,12 @@ namespace Brimerel.MIP.Platform.Simulator.ViewModels
             var index = IndexOfSpecialChar(array, 0);
             if (index >= 0)
             {
-                int stringStartIndex;
                 var sb = new StringBuilder();
-                stringStartIndex = 0;
+                int stringStartIndex = 0;
 
                 do
                 {
-                    int substringLength;
-                    substringLength = index - stringStartIndex;
+                    int substringLength = index - stringStartIndex;
                     if (substringLength > 0)
                         sb.Append(array, stringStartIndex, substringLength);
 
@@ -606,8 +603,7 @@ namespace Brimerel.MIP.Platform.Simulator.ViewModels
                 } while (index >= 0);
 
                 {
-                    Int32 substringLength;
-                    substringLength = array.Length - stringStartIndex;
+                    int substringLength = array.Length - stringStartIndex;
                     if (substringLength > 0)
                         sb.Append(array, stringStartIndex, substringLength);
                 }
